@@ -9,7 +9,7 @@ using UnityEngine.Networking;
 
 public class GameUpdater : MonoBehaviour
 {
-    private string repoURL = "https://updates.example/ARK/main/version.json";
+    public string repoURL = "https://updates.example/ARK/main/version.json";
     private string gameFolder;
 
     void Start()
@@ -57,7 +57,7 @@ public class GameUpdater : MonoBehaviour
                 if (!localHashes.ContainsKey(file.Key) || localHashes[file.Key] != file.Value)
                 {
                     Debug.Log($"Downloading: {file.Key}");
-                    string downloadURL = "https://updates.example/ARK/main/" + file.Key;
+                    string downloadURL = repoURL.Substring(0, repoURL.LastIndexOf('/') + 1) + file.Key;
                     StartCoroutine(DownloadFile(downloadURL, localFilePath));
                 }
             }

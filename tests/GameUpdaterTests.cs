@@ -1,0 +1,90 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using Newtonsoft.Json;
+using Xunit;
+
+// The served folder is also persistentDataPath, so the game folder is ARK_FINAL in it.
+public class GameUpdaterTests
+{
+    private readonly string host = Directory.CreateTempSubdirectory().FullName;
+    private readonly string url;
+
+    public GameUpdaterTests()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+        probe.Stop();
+        var listener = new HttpListener();
+        listener.Prefixes.Add(url);
+        listener.Start();
+        Task.Run(() =>
+        {
+            while (true)
+            {
+                var context = listener.GetContext();
+                string path = host + context.Request.Url.AbsolutePath;
+                if (File.Exists(path))
+                    context.Response.OutputStream.Write(File.ReadAllBytes(path));
+                else
+                    context.Response.StatusCode = 404;
+                context.Response.Close();
+            }
+        });
+    }
+
+    private void Write(string name, string content)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(host, name)));
+        File.WriteAllText(Path.Combine(host, name), content);
+    }
+
+    private string Read(string name)
+    {
+        return File.ReadAllText(Path.Combine(host, "ARK_FINAL", name));
+    }
+
+    private string Run(params (string name, string content)[] listed)
+    {
+        if (listed != null)
+            Write("version.json", JsonConvert.SerializeObject(listed.ToDictionary(file => file.name,
+                file => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(file.content))))));
+        var error = new StringWriter();
+        Console.SetError(error);
+        UnityEngine.Application.persistentDataPath = host;
+        typeof(GameUpdater).Assembly.EntryPoint.Invoke(null, new object[] { new[] { url + "version.json" } });
+        return error.ToString();
+    }
+
+    [Fact]
+    public void DownloadsListedFilesIntoGameFolder()
+    {
+        Write("a.txt", "alpha");
+        Write("data/b.txt", "beta");
+        Run(("a.txt", "alpha"), ("data/b.txt", "beta"));
+        Assert.Equal("alpha", Read("a.txt"));
+        Assert.Equal("beta", Read("data/b.txt"));
+    }
+
+    [Fact]
+    public void KeepsMatchingFilesAndReplacesDifferingOnes()
+    {
+        Write("kept.txt", "served");
+        Write("stale.txt", "new");
+        Write("ARK_FINAL/kept.txt", "kept");
+        Write("ARK_FINAL/stale.txt", "old");
+        Run(("kept.txt", "kept"), ("stale.txt", "new"));
+        Assert.Equal("kept", Read("kept.txt"));
+        Assert.Equal("new", Read("stale.txt"));
+    }
+
+    [Fact]
+    public void LogsFailedFetchAndFailedDownload()
+    {
+        Assert.Contains("Failed to fetch update info", Run(null));
+        Assert.Contains("Download failed", Run(("missing.txt", "gone")));
+        Assert.Empty(Directory.GetFiles(Path.Combine(host, "ARK_FINAL")));
+    }
+}
