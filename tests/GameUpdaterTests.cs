@@ -27,9 +27,13 @@ public class GameUpdaterTests
                 var context = listener.GetContext();
                 string path = host + context.Request.Url.AbsolutePath;
                 if (File.Exists(path))
+                {
                     context.Response.OutputStream.Write(File.ReadAllBytes(path));
+                }
                 else
+                {
                     context.Response.StatusCode = 404;
+                }
                 context.Response.Close();
             }
         });
@@ -41,16 +45,15 @@ public class GameUpdaterTests
         File.WriteAllText(Path.Combine(host, name), content);
     }
 
-    private string Read(string name)
-    {
-        return File.ReadAllText(Path.Combine(host, "ARK_FINAL", name));
-    }
+    private string Read(string name) => File.ReadAllText(Path.Combine(host, "ARK_FINAL", name));
 
     private string Run(params (string name, string content)[] listed)
     {
         if (listed != null)
+        {
             Write("version.json", JsonConvert.SerializeObject(listed.ToDictionary(file => file.name,
                 file => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(file.content))))));
+        }
         var error = new StringWriter();
         Console.SetError(error);
         UnityEngine.Application.persistentDataPath = host;
