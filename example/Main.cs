@@ -2,8 +2,5 @@
 using System.Reflection;
 
 GameUpdater updater = new GameUpdater();
-if (args.Length > 0)
-{
-    updater.repoURL = args[0];
-}
+updater.repoURL = args[0];
 typeof(GameUpdater).GetMethod("Start", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(updater, null);

@@ -52,13 +52,14 @@ public class GameUpdater : MonoBehaviour
 
             foreach (var file in remoteHashes)
             {
-                string localFilePath = Path.Combine(gameFolder, file.Key);
+                string localFilePath = Path.GetFullPath(Path.Combine(gameFolder, file.Key));
 
-                if (!localHashes.ContainsKey(file.Key) || localHashes[file.Key] != file.Value)
+                if (localFilePath.StartsWith(Path.GetFullPath(gameFolder) + Path.DirectorySeparatorChar)
+                    && (!localHashes.ContainsKey(file.Key) || localHashes[file.Key] != file.Value))
                 {
                     Debug.Log($"Downloading: {file.Key}");
                     string downloadURL = repoURL.Substring(0, repoURL.LastIndexOf('/') + 1) + file.Key;
-                    StartCoroutine(DownloadFile(downloadURL, localFilePath));
+                    StartCoroutine(DownloadFile(downloadURL, localFilePath, file.Value));
                 }
             }
         }
@@ -89,7 +90,7 @@ public class GameUpdater : MonoBehaviour
         }
     }
 
-    IEnumerator DownloadFile(string url, string filePath)
+    IEnumerator DownloadFile(string url, string filePath, string hash)
     {
         Debug.Log("Downloading from: " + url);
 
@@ -99,18 +100,22 @@ public class GameUpdater : MonoBehaviour
             Directory.CreateDirectory(directoryPath);
         }
 
+        string partPath = filePath + ".part";
         using (UnityWebRequest request = UnityWebRequest.Get(url))
         {
-            request.downloadHandler = new DownloadHandlerFile(filePath);
+            request.downloadHandler = new DownloadHandlerFile(partPath);
             yield return request.SendWebRequest();
 
-            if (request.result != UnityWebRequest.Result.Success)
+            if (request.result != UnityWebRequest.Result.Success || ComputeFileHash(partPath) != hash)
             {
+                File.Delete(partPath);
                 Debug.LogError("Download failed: " + url + "\nError: " + request.error);
                 yield break;
             }
         }
 
+        File.Delete(filePath);
+        File.Move(partPath, filePath);
         Debug.Log("Download successful: " + filePath);
         yield return null;
     }

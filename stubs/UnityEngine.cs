@@ -32,7 +32,7 @@ namespace UnityEngine.Networking
 {
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { Success, ConnectionError, ProtocolError }
+        public enum Result { Success, ConnectionError }
 
         private static readonly HttpClient client = new HttpClient();
         private string url;
@@ -51,18 +51,18 @@ namespace UnityEngine.Networking
             {
                 using (HttpResponseMessage response = client.GetAsync(url).Result)
                 {
-                    response.EnsureSuccessStatusCode();
                     downloadHandler.text = response.Content.ReadAsStringAsync().Result;
                     if (downloadHandler.path != null)
                     {
                         File.WriteAllBytes(downloadHandler.path, response.Content.ReadAsByteArrayAsync().Result);
                     }
+                    response.EnsureSuccessStatusCode();
                     result = Result.Success;
                 }
             }
             catch (Exception exception)
             {
-                result = exception is HttpRequestException ? Result.ProtocolError : Result.ConnectionError;
+                result = Result.ConnectionError;
                 error = exception.GetBaseException().Message;
             }
             return this;

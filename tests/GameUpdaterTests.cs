@@ -5,7 +5,6 @@ using System.Text;
 using Newtonsoft.Json;
 using Xunit;
 
-// The served folder is also persistentDataPath, so the game folder is ARK_FINAL in it.
 public class GameUpdaterTests
 {
     private readonly string host = Directory.CreateTempSubdirectory().FullName;
@@ -41,7 +40,7 @@ public class GameUpdaterTests
 
     private void Write(string name, string content)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(host, name)));
+        new FileInfo(Path.Combine(host, name)).Directory.Create();
         File.WriteAllText(Path.Combine(host, name), content);
     }
 
@@ -62,23 +61,15 @@ public class GameUpdaterTests
     }
 
     [Fact]
-    public void DownloadsListedFilesIntoGameFolder()
+    public void DownloadsMissingAndDifferingFilesAndKeepsMatchingOnes()
     {
-        Write("a.txt", "alpha");
         Write("data/b.txt", "beta");
-        Run(("a.txt", "alpha"), ("data/b.txt", "beta"));
-        Assert.Equal("alpha", Read("a.txt"));
-        Assert.Equal("beta", Read("data/b.txt"));
-    }
-
-    [Fact]
-    public void KeepsMatchingFilesAndReplacesDifferingOnes()
-    {
         Write("kept.txt", "served");
         Write("stale.txt", "new");
         Write("ARK_FINAL/kept.txt", "kept");
         Write("ARK_FINAL/stale.txt", "old");
-        Run(("kept.txt", "kept"), ("stale.txt", "new"));
+        Assert.Empty(Run(("data/b.txt", "beta"), ("kept.txt", "kept"), ("stale.txt", "new")));
+        Assert.Equal("beta", Read("data/b.txt"));
         Assert.Equal("kept", Read("kept.txt"));
         Assert.Equal("new", Read("stale.txt"));
     }
@@ -87,7 +78,8 @@ public class GameUpdaterTests
     public void LogsFailedFetchAndFailedDownload()
     {
         Assert.Contains("Failed to fetch update info", Run(null));
+        Write("ARK_FINAL/missing.txt", "kept");
         Assert.Contains("Download failed", Run(("missing.txt", "gone")));
-        Assert.Empty(Directory.GetFiles(Path.Combine(host, "ARK_FINAL")));
+        Assert.Equal("kept", Read("missing.txt"));
     }
 }
